@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace ObteVia.RestAPI
+{
+	public class RestBasetovReply
+	{
+		public List<BaseTovExch> basetovs = new List<BaseTovExch>();
+	}
+}
