@@ -353,7 +353,7 @@ public static string GetProgPath(string path = null)  // абсолютный п
 {
 	if (string.IsNullOrEmpty(prog_folder))
     {
-		prog_folder = AppDomain.CurrentDomain.BaseDirectory;
+		prog_folder = AppDomain.CurrentDomain.BaseDirectory.AddBS();
 	}
 
     if (string.IsNullOrEmpty(path))  return prog_folder;
@@ -375,7 +375,7 @@ public static string AddBS(this string folder)
         folder = folder.Trim();
         if (string.IsNullOrEmpty(folder)) return string.Empty;
     }
-    if (folder[folder.Length-1] != '\\') folder += "\\";
+    if (folder[folder.Length-1] != Path.DirectorySeparatorChar) folder += Path.DirectorySeparatorChar;
     return folder;
 }
 
