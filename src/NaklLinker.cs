@@ -89,13 +89,13 @@ namespace ObteVia
 					{
 					   if(r.basetov_id > 0)
 					   {
-					       XmlNodeList tvs = doc.SelectNodes("//Документ//ТоварныеПозиции//ТоварнаяПозиция[КодТовара=\"" + r.id + "\"]");
+					       XmlNodeList tvs = doc.SelectNodes("//Документ//ТоварныеПозиции//ТоварнаяПозиция[КодТовара=\"" + r.id + "\" and not(КодСЗИ)]");
 					       
 					       XmlElement node = doc.CreateElement("КодСЗИ");
 						   node.InnerText = r.basetov_id.ToString();
-						   if(tvs.Count > 0)
+						   foreach(XmlNode tv in tvs)
 						   {
-						     tvs[0].AppendChild(node);
+						     tv.AppendChild(node.CloneNode(true));
 						     cnt++;
 						   }
 						}
@@ -290,11 +290,14 @@ namespace ObteVia
 					   resp = reader.ReadToEnd();
 				     }
 			       }
+			       // тело ошибки не JSON (например, страница прокси) - считаем, что ответа нет
+			       m_jss.DeserializeObject(resp);
 			
 				}
 				catch(Exception e)
 				{
 				Proc.ErrorToLog(e, "Фатальная ошибка JSON запроса", "info.log");
+				resp = String.Empty;
 				}
 
 			}

@@ -142,10 +142,10 @@ public static string ToLowerIfNeed(this string val)
 public static double ToDouble(this string val)
 {
 	double res;
-	if (double.TryParse(val, NumberStyles.AllowDecimalPoint, ci_number, out res)) return res;
+	if (double.TryParse(val, NumberStyles.AllowDecimalPoint | NumberStyles.AllowLeadingSign, ci_number, out res)) return res;
  	if (string.IsNullOrEmpty(val)) return 0;
 	CultureInfo ci = ci_number.Name.Length == 0 ? new CultureInfo("ru-RU", false) : CultureInfo.InvariantCulture;
-	if (double.TryParse(val, NumberStyles.AllowDecimalPoint, ci, out res))
+	if (double.TryParse(val, NumberStyles.AllowDecimalPoint | NumberStyles.AllowLeadingSign, ci, out res))
     {
 		ci_number = ci;
         return res;
@@ -154,6 +154,7 @@ public static double ToDouble(this string val)
     StringBuilder sb = new StringBuilder();
     bool b1 = true;
     bool b3 = false;
+    bool neg = false;
     foreach (char chr in val)
     {
         if (chr == '.' || chr == ',')
@@ -168,10 +169,11 @@ public static double ToDouble(this string val)
             b1 = false;
         }
         else if (!b1) break;
+        else neg = chr == '-';
 	}
 
 	if (sb.Length==0) return 0;
-	if (double.TryParse(sb.ToString(), NumberStyles.AllowDecimalPoint, ci_number, out res)) return res;
+	if (double.TryParse(sb.ToString(), NumberStyles.AllowDecimalPoint, ci_number, out res)) return neg ? -res : res;
      
 	Proc.WriteToLog(string.Format("Exception: Proc.ToDouble('{0}')", val), "error.log");
 	return 0;
@@ -183,6 +185,7 @@ public static int ToInt32(this string val)
 	if (int.TryParse(val, out res)) return res;
 	if (string.IsNullOrEmpty(val)) return 0;
 	bool b1 = true; 
+	bool neg = false;
     res = 0;
     foreach (char chr in val)
 		if (chr >= '0' && chr <= '9')
@@ -191,7 +194,8 @@ public static int ToInt32(this string val)
             b1 = false;
         }
         else if (!b1) break;
-    return res;
+        else neg = chr == '-';
+    return neg ? -res : res;
 }
 
 public static DateTime ToDateTime(this string val, string format = "dd.MM.yy HH:mm:ss")
@@ -249,7 +253,7 @@ public static void WriteToLog(string text, string log = "info.log")
 			return new StreamWriter(fs, Proc.cp1251, 1) { AutoFlush = false };
         });
 	}
-	catch (System.IO.IOException e)
+	catch (Exception e) when (e is System.IO.IOException || e is UnauthorizedAccessException)
 	{
 		sw = null;
 		Console.WriteLine("Ошибка открытия файла {0} \n{1}\n{2}", log, e.Message, e.StackTrace);

@@ -63,6 +63,7 @@ namespace NaklLinker.Tests
 <ТоварнаяПозиция><КодТовара>B2</КодТовара><Товар>  но-шпа 40мг n24 табл</Товар><Изготовитель>Хиноин</Изготовитель></ТоварнаяПозиция>
 <ТоварнаяПозиция><КодТовара>C3</КодТовара><Товар>НЕИЗВЕСТНЫЙ ТОВАР</Товар></ТоварнаяПозиция>
 <ТоварнаяПозиция><Товар>АСПИРИН 0,5 N20 ТАБЛ</Товар></ТоварнаяПозиция>
+<ТоварнаяПозиция><КодТовара>A1</КодТовара><Товар>Арбидол капсулы</Товар></ТоварнаяПозиция>
 </ТоварныеПозиции></Документ>", Proc.cp1251);
 		}
 
@@ -99,7 +100,7 @@ namespace NaklLinker.Tests
 		public void LinksInPlace()
 		{
 			Run(standIn.Url, Path.Combine(dir, "in"));
-			Assert.Equal("A1=1001;B2=1003;C3=;=;", Codes(nakl));
+			Assert.Equal("A1=1001;B2=1003;C3=;=;A1=1001;", Codes(nakl));
 			Assert.True(File.Exists(Path.Combine(dir, "in", "n.bak")));
 
 			byte[] linked = File.ReadAllBytes(nakl);
@@ -112,7 +113,7 @@ namespace NaklLinker.Tests
 		{
 			Directory.CreateDirectory(Path.Combine(dir, "out"));
 			Run(standIn.Url, Path.Combine(dir, "in"), Path.Combine(dir, "out"));
-			Assert.Equal("A1=1001;B2=1003;C3=;=;", Codes(Path.Combine(dir, "out", "n.xml")));
+			Assert.Equal("A1=1001;B2=1003;C3=;=;A1=1001;", Codes(Path.Combine(dir, "out", "n.xml")));
 		}
 
 		[Fact]
@@ -123,6 +124,23 @@ namespace NaklLinker.Tests
 			Assert.Equal(original, File.ReadAllBytes(nakl));
 			Assert.False(File.Exists(Path.Combine(dir, "in", "n.bak")));
 			Assert.Contains("Ошибка связки наименований", File.ReadAllText(Path.Combine(dir, "bin", "info.log"), Proc.cp1251));
+
+			// сервер отвечает ошибкой HTTP не в JSON: накладная не связывается, программа не падает
+			string url = String.Format("http://localhost:{0}", StandIn.FreePort());
+			HttpListener listener = new HttpListener();
+			listener.Prefixes.Add(url + "/");
+			listener.Start();
+			listener.BeginGetContext(ar =>
+			{
+				HttpListenerContext ctx = listener.EndGetContext(ar);
+				ctx.Response.StatusCode = 502;
+				byte[] body = Encoding.UTF8.GetBytes("<html>502 Bad Gateway</html>");
+				ctx.Response.OutputStream.Write(body, 0, body.Length);
+				ctx.Response.Close();
+			}, null);
+			Run(url, Path.Combine(dir, "in"));
+			listener.Close();
+			Assert.Contains("Ошибка связки наименований: Error connection to " + url, File.ReadAllText(Path.Combine(dir, "bin", "info.log"), Proc.cp1251));
 		}
 
 		[Fact]

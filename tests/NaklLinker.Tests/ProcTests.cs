@@ -15,9 +15,12 @@ namespace NaklLinker.Tests
 		public void Conversions()
 		{
 			Assert.Equal(12, "12шт".ToInt32());
+			Assert.Equal(-12, "-12шт".ToInt32());
 			Assert.Equal(12.5, "12.5 руб".ToDouble());
 			Assert.Equal(1.5, "1,5".ToDouble());
 			Assert.Equal(1.5, "1.5".ToDouble());
+			Assert.Equal(-1.5, "-1,5".ToDouble());
+			Assert.Equal(-12.5, "-12.5 руб".ToDouble());
 			Assert.Equal(new DateTime(2024, 3, 5, 10, 20, 30), "05.03.24 10:20:30".ToDateTime());
 			Assert.Equal(new Guid("12345678-1234-1234-1234-120000000000"), "{12345678-1234-1234-1234-12}".ToGuid());
 			Assert.Equal("a+bc", "a-b_c".ReplaceChars("-_", "+"));
@@ -80,6 +83,10 @@ namespace NaklLinker.Tests
 			Proc.ErrorToLog(text, null, "test.log");
 			Assert.Contains("!!! " + text, ReadLog("test.log"));
 			Assert.Contains(text, ReadLog("error.log"));
+
+			// на месте лога папка: открыть нельзя (доступ запрещен), запись в лог пропускается
+			Directory.CreateDirectory(Proc.GetProgPath("denied.log"));
+			Proc.WriteToLog(text, "denied.log");
 		}
 
 		// лог держит открытым Proc, поэтому читаем с FileShare.ReadWrite
