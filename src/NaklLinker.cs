@@ -42,7 +42,7 @@ namespace ObteVia
 				tvp= doc.SelectNodes("//Документ//ТоварныеПозиции//ТоварнаяПозиция");
 				if(tvp != null)
 				{
-					 int cnt1=0;
+					 int cntskip=0;
 					 int cnttovshk=0;
 					 foreach(XmlNode tv in tvp)
 					 {
@@ -64,11 +64,11 @@ namespace ObteVia
 						 }
 						 else
 						 {
-						 cnt1++;
+						 cntskip++;
 						 }
 					 }
 					 Proc.WriteToLog(String.Format("Обработано {0} строк накладной. В том числе {1} штрихкодов", tvp.Count, cnttovshk), "info.log");
-					 Proc.ErrorToLog(String.Format("Пропущено {0} строк накладной. Проверьте наличие тэгов КодТовара и Товар", cnt1), null, "info.log");
+					 Proc.ErrorToLog(String.Format("Пропущено {0} строк накладной. Проверьте наличие тэгов КодТовара и Товар", cntskip), null, "info.log");
 				}
 				else
 				{

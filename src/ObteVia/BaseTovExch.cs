@@ -23,7 +23,7 @@ namespace ObteVia
 
       public BaseTovExch() { }
 
-      public BaseTovExch(int basetov_id, int basekat_id, string basekat, int baseizg_id, string baseizg, int basemnn_id, string basemnn, int basegr_id, string basegr, bool gvls, bool pku, bool pku3m, bool gr, DateTime modify, List<ulong> eans = null)
+      public BaseTovExch(int basetov_id, int basekat_id, string basekat, int baseizg_id, string baseizg, int basemnn_id, string basemnn, int basegr_id, string basegr, bool gvls, bool pku, bool pku3m, bool assort, DateTime modify, List<ulong> eans = null)
       {
          this.tov_id = basetov_id;
          this.kat_id = basekat_id;
@@ -37,7 +37,7 @@ namespace ObteVia
          this.gvls = gvls ? 1 : 0;
          this.pku = pku ? 1 : 0;
          this.pku3m = pku3m ? 1 : 0;
-         this.assort = gr ? 1 : 0;
+         this.assort = assort ? 1 : 0;
          this.modify = modify.ToString("dd.MM.yy");
 			if (eans != null) this.eans = eans;
       }

@@ -152,23 +152,23 @@ public static double ToDouble(this string val)
     }
 
     StringBuilder sb = new StringBuilder();
-    bool b1 = true;
-    bool b3 = false;
+    bool before_num = true;
+    bool has_point = false;
     bool neg = false;
     foreach (char chr in val)
     {
         if (chr == '.' || chr == ',')
 		{
-			if (b3) break;
+			if (has_point) break;
 			sb.Append(ci_number.NumberFormat.CurrencyDecimalSeparator);
-			b3 = true; b1 = false;
+			has_point = true; before_num = false;
 		}
         else if (chr >= '0' && chr <= '9')
         {
             sb.Append(chr);
-            b1 = false;
+            before_num = false;
         }
-        else if (!b1) break;
+        else if (!before_num) break;
         else neg = chr == '-';
 	}
 
@@ -184,16 +184,16 @@ public static int ToInt32(this string val)
 	int res;
 	if (int.TryParse(val, out res)) return res;
 	if (string.IsNullOrEmpty(val)) return 0;
-	bool b1 = true; 
+	bool before_num = true; 
 	bool neg = false;
     res = 0;
     foreach (char chr in val)
 		if (chr >= '0' && chr <= '9')
         {
             res = res * 10 + chr - '0';
-            b1 = false;
+            before_num = false;
         }
-        else if (!b1) break;
+        else if (!before_num) break;
         else neg = chr == '-';
     return neg ? -res : res;
 }
@@ -641,13 +641,13 @@ public static void DefragIndexes(this SqlConnection db)
 	using (SqlDataReader rdr = cmd.ExecuteReader())
 	{
 		int i_frag = rdr.GetOrdinal("LogicalFragmentation");
-		int Obj = rdr.GetOrdinal("ObjectName");
-		int Ind = rdr.GetOrdinal("IndexName");
-		int id = rdr.GetOrdinal("ObjectId");
+		int i_obj = rdr.GetOrdinal("ObjectName");
+		int i_ind = rdr.GetOrdinal("IndexName");
+		int i_id = rdr.GetOrdinal("ObjectId");
 		while (rdr.Read())
 		{
 			if (rdr.GetDouble(i_frag)>20)
-				ids.Add(new { table = rdr.GetString(Obj), index = rdr.GetString(Ind), id = rdr.GetInt32(id) });
+				ids.Add(new { table = rdr.GetString(i_obj), index = rdr.GetString(i_ind), id = rdr.GetInt32(i_id) });
 		}
 	}
 	if (ids.Count == 0) return;
