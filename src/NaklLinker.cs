@@ -32,8 +32,7 @@ namespace ObteVia
 					Proc.ErrorToLog("Код СЗИ уже присутствует в накладной", null, "info.log");
 					return 0;
 				}
-				XmlNode node;
-				node = doc.SelectSingleNode("//Документ//ЗаголовокДокумента//РеквизитыПоставщика//ИНН");
+				XmlNode node = doc.SelectSingleNode("//Документ//ЗаголовокДокумента//РеквизитыПоставщика//ИНН");
 				if(node != null)
 				{
 					request.source = node.InnerText;
@@ -249,9 +248,7 @@ namespace ObteVia
 			// выполняем запрос через http
             strb.AppendFormat("{0}/{1}/", m_url, method);
             
-			HttpWebRequest req = null;
-			
-			req = WebRequest.Create(strb.ToString()) as HttpWebRequest;
+			HttpWebRequest req = WebRequest.Create(strb.ToString()) as HttpWebRequest;
 			
 			req.Method = "POST";
 			req.ContentType = "application/json";
@@ -269,7 +266,7 @@ namespace ObteVia
 				  post_stream.Close();
 			   }
     
-			   using(Stream resp_stream = (req.GetResponse() as HttpWebResponse).GetResponseStream())
+			   using(Stream resp_stream = req.GetResponse().GetResponseStream())
 			   {
 				  using(StreamReader reader = new StreamReader(resp_stream, Encoding.Default))
 				  {
@@ -283,7 +280,7 @@ namespace ObteVia
 				Proc.ErrorToLog(ex, "Ошибка JSON запроса", "info.log");
 				try
 				{
-			       using(Stream resp_stream = ((HttpWebResponse)ex.Response).GetResponseStream())
+			       using(Stream resp_stream = ex.Response.GetResponseStream())
 			       {
 				     using(StreamReader reader = new StreamReader(resp_stream, Encoding.Default))
 				     {

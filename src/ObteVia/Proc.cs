@@ -227,7 +227,6 @@ static ConcurrentDictionary<string,StreamWriter> logs = new ConcurrentDictionary
 
 public static void WriteToLog(string text, string log = "info.log")
 {
-    DateTime now = DateTime.Now;
     if ( !log.Equals("error.log", StringComparison.Ordinal) ) Console.WriteLine("{0:dd.MM HH:mm:ss.f} {1}", DateTime.Now, text);
 
     // пишем внутрянку
